@@ -46,7 +46,7 @@ internal sealed class WebStore : IThemeStore
     static string Url(string path) => Site + path;
 
     /// <inheritdoc/>
-    public (int Status, string Body) Send(string method, string path, string body, string? key = null)
+    public (int Status, string Json) Send(string method, string path, string body, string? key = null)
     {
         // The path comes from the store's own <see cref="Bridge.Kit.Theming.ThemeStore"/> code,
         // but nothing downstream should be able to aim this client at somewhere else.

@@ -18,6 +18,14 @@ internal static class Picture
     private static readonly string[] Videos = [".mp4", ".webm", ".mov", ".mkv"];
     private static readonly string[] Pictures = [".jpg", ".jpeg", ".png", ".bmp", ".gif", ".webp", ".tif", ".tiff"];
 
+    /// <summary>Away from Windows, GDI+ is libgdiplus, which has the same flat API.</summary>
+    static Picture()
+    {
+        if (!OperatingSystem.IsWindows())
+            NativeLibrary.SetDllImportResolver(typeof(Picture).Assembly, (name, _, _) =>
+                name == "gdiplus.dll" && NativeLibrary.TryLoad("libgdiplus.so.0", out var handle) ? handle : 0);
+    }
+
     /// <summary>
     /// A picture's dominant colours, or null when the file is missing, empty, too large, of an
     /// unknown type, or cannot be decoded.
@@ -202,6 +210,8 @@ internal static class Picture
         public int Stride, PixelFormat;
         public nint Scan0;
         public nuint Reserved;
+        // libgdiplus writes fields of its own past Reserved.
+        public long Spare0, Spare1, Spare2, Spare3;
     }
 
     private struct StartupInput

@@ -297,7 +297,7 @@ internal static partial class Program
             return hit.Item2;
         }
 
-        var value = Bridge.Kit.Theming.Picture.Accents(path);
+        var value = Picture.Accents(path);
         // The cache is wiped once it holds more than 64 paths, not evicted entry by entry.
         if (Seen.Count > 64)
         {
