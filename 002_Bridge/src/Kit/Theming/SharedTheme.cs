@@ -6,7 +6,7 @@ namespace Bridge.Kit.Theming;
 internal sealed class SharedTheme
 {
     /// <summary>The theme's variables the app follows; empty when it follows none.</summary>
-    public Dictionary<string, string> Follow { get; private init; } = new(StringComparer.Ordinal);
+    public Dictionary<string, string> Follow { get; } = new(StringComparer.Ordinal);
 
     public static SharedTheme Read(string appId)
     {
