@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Text.Json;
 using Bridge.Kit.Storage;
 using Bridge.Kit.Theming;
@@ -27,14 +26,17 @@ public sealed class BackEndTests
         return id;
     }
 
+    /// <summary>Installs an app, "notes", with the manifest given.</summary>
+    static void Notes(Place place, string manifest) => File.WriteAllText(
+        Path.Combine(Directory.CreateDirectory(Path.Combine(place.Data, "packages", "notes")).FullName, "manifest.json"), manifest);
+
     static string Str(JsonElement e, string name) => e.GetProperty(name).ToString();
 
     [Fact]
     public void StateListsTheLibraryAndTheAppsWithTheirVariants()
     {
         using var place = new Place();
-        var notes = Directory.CreateDirectory(Path.Combine(place.Data, "packages", "notes")).FullName;
-        File.WriteAllText(Path.Combine(notes, "manifest.json"), """
+        Notes(place, """
             {"name": "Notes", "ui": "index.html", "contributes": {"variants": [{"id": "density", "label": "Density", "about": "How close lines sit",
               "choices": [{"id": "tight", "label": "Tight"}]}]}}
             """);
@@ -211,8 +213,7 @@ public sealed class BackEndTests
     public void FollowTakesTheActiveThemesVariablesForTheApp()
     {
         using var place = new Place();
-        var notes = Directory.CreateDirectory(Path.Combine(place.Data, "packages", "notes")).FullName;
-        File.WriteAllText(Path.Combine(notes, "manifest.json"), """{"name": "Notes", "ui": "index.html"}""");
+        Notes(place, """{"name": "Notes", "ui": "index.html"}""");
         using var backEnd = new BackEnd();
         Ask(backEnd, Methods.ThemesApply, new { id = Mine(backEnd) });
 
