@@ -65,6 +65,17 @@ public sealed class ProgramTests
     }
 
     [Fact]
+    public void TheBackEndsBuildHoldsTheAgentItStarts()
+    {
+        var tests = Path.GetFullPath(Path.Combine(Place.App, "../../.."));
+        var backEnd = Path.Combine(tests, "../../001_BridgeThemes/src", Path.GetRelativePath(tests, Place.App));
+
+        Assert.True(File.Exists(Path.Combine(backEnd, "Bridge Themes.dll")));
+        Assert.True(File.Exists(Path.Combine(backEnd, "Bridge Themes Agent.dll")));
+        Assert.True(File.Exists(Path.Combine(backEnd, "Bridge Themes Agent.runtimeconfig.json")));
+    }
+
+    [Fact]
     public void TheAgentDrawsTheThemeWithTheLayoutAndTheWallpapersAccents()
     {
         using var place = new Place();
