@@ -342,8 +342,9 @@ internal static class Library
         // length and depth.
         try { using var ids = System.Text.Json.JsonDocument.Parse(text, new System.Text.Json.JsonDocumentOptions { MaxDepth = 12 }); wanted = Str(ids.RootElement, "meta", "id") ?? ""; }
         catch (System.Text.Json.JsonException) { throw new Plain("That file isn't a theme."); }
-        // The id given here is thrown away: the real one is chosen below and written into meta.
-        theme = Parse(text, "x");
+        // The package's own id, when it is one, names a theme that has no name; the real id is
+        // chosen below and written into meta.
+        theme = Parse(text, ThemeStore.Id.IsMatch(wanted) ? wanted : "theme");
       }
       var meta = (JsonObject)theme["meta"]!;
       var name = meta["name"]!.GetValue<string>();

@@ -131,7 +131,7 @@ internal static class Readability
                 Level = ratio < block ? "blocked" : "warning",
                 What = what, Token = token, On = on,
                 Ratio = Math.Round(ratio, 2), Needs = pass,
-                Fix = Fix(Token(token, White), pass, measure),
+                Fix = Fix(Token(token, token == "text.secondary" ? text : White), pass, measure),
             });
         }
     }

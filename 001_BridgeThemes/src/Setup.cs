@@ -100,7 +100,7 @@ internal static class Setup
             var prior = ThemeStore.ReadState(folder);
             // Unless there's already a valid selection to keep.
             if (prior.Revision <= 1 || ThemeStore.ReadTheme(folder, prior.Theme) is null)
-                ThemeStore.Update(folder, s => s with { Look = bridge is null ? "custom" : s.Look, Theme = bridge is null ? "bridge-default" : "my-bridge" });
+                ThemeStore.Update(folder, s => s with { Look = "custom", Theme = bridge is null ? "bridge-default" : "my-bridge" });
             return 0;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)

@@ -104,63 +104,67 @@ internal static partial class Program
         // recursively.
         var backdrops = Path.GetDirectoryName(ThemeStore.HomeWallpaper(_folder))!;
         var roots = new[] { _folder, backdrops };
-        foreach (var dir in roots)
+        // Under the same lock as the error handler, which removes watchers on another thread.
+        lock (watchers)
         {
-            if (!Directory.Exists(dir))
+            foreach (var dir in roots)
             {
-                continue;
-            }
-
-            if (watchers.Any(w => string.Equals(w.Path, dir, StringComparison.OrdinalIgnoreCase)))
-            {
-                continue;
-            }
-
-            try
-            {
-                var watcher = new FileSystemWatcher(dir)
+                if (!Directory.Exists(dir))
                 {
-                    IncludeSubdirectories = dir == _folder,
-                    NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite | NotifyFilters.CreationTime
-                };
-                FileSystemEventHandler touch = (_, e) =>
+                    continue;
+                }
+
+                if (watchers.Any(w => string.Equals(w.Path, dir, StringComparison.OrdinalIgnoreCase)))
                 {
-                    if (Matters(e.FullPath))
+                    continue;
+                }
+
+                try
+                {
+                    var watcher = new FileSystemWatcher(dir)
                     {
+                        IncludeSubdirectories = dir == _folder,
+                        NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite | NotifyFilters.CreationTime
+                    };
+                    FileSystemEventHandler touch = (_, e) =>
+                    {
+                        if (Matters(e.FullPath))
+                        {
+                            Soon();
+                        }
+                    };
+                    watcher.Changed += touch;
+                    watcher.Created += touch;
+                    watcher.Deleted += touch;
+                    watcher.Renamed += (_, e) =>
+                    {
+                        if (Matters(e.FullPath) || Matters(e.OldFullPath))
+                        {
+                            Soon();
+                        }
+                    };
+                    // After a watcher error its events may have been lost, so it is removed (the retry
+                    // timer recreates it) and a rebuild is queued.
+                    watcher.Error += (_, _) =>
+                    {
+                        lock (watchers)
+                        {
+                            watchers.Remove(watcher);
+                            watcher.Dispose();
+                        }
+
                         Soon();
-                    }
-                };
-                watcher.Changed += touch;
-                watcher.Created += touch;
-                watcher.Deleted += touch;
-                watcher.Renamed += (_, e) =>
-                {
-                    if (Matters(e.FullPath) || Matters(e.OldFullPath))
-                    {
-                        Soon();
-                    }
-                };
-                // After a watcher error its events may have been lost, so it is removed (the retry
-                // timer recreates it) and a rebuild is queued.
-                watcher.Error += (_, _) =>
-                {
-                    lock (watchers)
-                    {
-                        watchers.Remove(watcher);
-                        watcher.Dispose();
-                    }
-
+                    };
+                    watcher.EnableRaisingEvents = true;
+                    watchers.Add(watcher);
+                    // Queues a rebuild when a watcher starts, since changes made before it existed
+                    // went unseen.
                     Soon();
-                };
-                watcher.EnableRaisingEvents = true;
-                watchers.Add(watcher);
-                // Queues a rebuild when a watcher starts, since changes made before it existed
-                // went unseen.
-                Soon();
-            }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
-            {
-                Log("watch: " + ex.GetType().Name);
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
+                {
+                    Log("watch: " + ex.GetType().Name);
+                }
             }
         }
     }
