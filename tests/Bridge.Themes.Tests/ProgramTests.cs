@@ -68,7 +68,7 @@ public sealed class ProgramTests
     public void TheBackEndsBuildHoldsTheAgentItStarts()
     {
         var tests = Path.GetFullPath(Path.Combine(Place.App, "../../.."));
-        var backEnd = Path.Combine(tests, "../../001_BridgeThemes/src", Path.GetRelativePath(tests, Place.App));
+        var backEnd = Path.Combine(tests, "../../BridgeThemes/src", Path.GetRelativePath(tests, Place.App));
 
         Assert.True(File.Exists(Path.Combine(backEnd, "Bridge Themes.dll")));
         Assert.True(File.Exists(Path.Combine(backEnd, "Bridge Themes Agent.dll")));
