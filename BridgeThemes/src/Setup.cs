@@ -19,7 +19,7 @@ internal static class Setup
     /// Returns the accent pair, whether the accent follows the wallpaper, and
     /// the wallpaper's glass setting (0-100, 50 if unset).
     /// </remarks>
-    internal static (string, string, bool, double)? BridgesLook(string folder)
+    internal static (string Accent, string Accent2, bool Adapt, double Glass)? BridgesLook(string folder)
     {
         // theme.json is read from the folder's parent; trailing slashes are trimmed so the parent
         // is correct.
@@ -30,9 +30,9 @@ internal static class Setup
         // The accent follows the wallpaper unless the home wallpaper explicitly sets dynamic to
         // false. A missing file also counts as adaptive.
         bool adapt = home is not { } wp || !wp.TryGetProperty("dynamic", out var d) || d.ValueKind != JsonValueKind.False;
-        var blur = home is { } w2 && w2.TryGetProperty("glass", out var g) && g.ValueKind == JsonValueKind.Number
+        var glass = home is { } w2 && w2.TryGetProperty("glass", out var g) && g.ValueKind == JsonValueKind.Number
             ? Math.Clamp(g.GetDouble(), 0, 100) : 50;
-        return (String(o, "accent")!, String(o, "accent2")!, adapt, blur);
+        return (String(o, "accent")!, String(o, "accent2")!, adapt, glass);
     }
 
     /// <summary>
@@ -92,8 +92,8 @@ internal static class Setup
 
             var bridge = BridgesLook(folder);
             if (bridge is { } b && ThemeStore.ReadTheme(folder, "my-bridge") is null)
-                ThemeStore.SaveTheme(folder, "my-bridge", Theme("my-bridge", "My Bridge", "Imported from Bridge", b.Item3 ? "wallpaper" : "picked",
-                    new() { ["accent.primary"] = b.Item1, ["accent.secondary"] = b.Item2, ["glass.blur"] = Math.Round(BlurFor(b.Item4), 2) }));
+                ThemeStore.SaveTheme(folder, "my-bridge", Theme("my-bridge", "My Bridge", "Imported from Bridge", b.Adapt ? "wallpaper" : "picked",
+                    new() { ["accent.primary"] = b.Accent, ["accent.secondary"] = b.Accent2, ["glass.blur"] = Math.Round(BlurFor(b.Glass), 2) }));
 
             // Ownership is claimed before the selection is set.
             ThemeStore.SetOwner(folder, "themes", installPath, version);

@@ -75,7 +75,7 @@ internal static class ThemeColours
     /// then the most common that differs from it. Pixels come 4 bytes each, B, G, R, A; those
     /// mostly transparent don't count. Null when none counts.
     /// </summary>
-    public static (string Accent, string Primary)? Pick(byte[] pixels)
+    public static (string Hex, string Hex2)? Pick(byte[] pixels)
     {
         // Pixels are sorted into boxes of 16 levels a channel; each box keeps its count and sums.
         var boxes = new Dictionary<int, (int N, long B, long G, long R)>();

@@ -30,7 +30,7 @@ internal static class Picture
     /// A picture's dominant colours, or null when the file is missing, empty, too large, of an
     /// unknown type, or cannot be decoded.
     /// </summary>
-    public static (string Accent, string Primary)? Accents(string path)
+    public static (string Hex, string Hex2)? Accents(string path)
     {
         try
         {

@@ -15,8 +15,8 @@ internal static partial class Program
     private static string _folder = "";
     private static string _last = "";
     private static readonly object Gate = new object();
-    private static readonly Dictionary<string, (long Stamp, (string Hex, string Hex2)?)> Seen =
-        new Dictionary<string, (long, (string, string)?)>(System.StringComparer.OrdinalIgnoreCase);
+    private static readonly Dictionary<string, (long Stamp, (string Hex, string Hex2)? Accents)> Seen =
+        new(StringComparer.OrdinalIgnoreCase);
 
     private static System.Threading.Timer _settle;
     [DllImport("kernel32.dll")]
@@ -298,7 +298,7 @@ internal static partial class Program
 
         if (Seen.TryGetValue(path, out var hit) && hit.Stamp == stamp)
         {
-            return hit.Item2;
+            return hit.Accents;
         }
 
         var value = Picture.Accents(path);
