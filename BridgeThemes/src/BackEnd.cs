@@ -124,7 +124,7 @@ sealed partial class BackEnd : IBackEnd, IDisposable
 
         // Waiting is the time left, in whole seconds rounded up and never below 0. If Unanswered
         // were 30 seconds and 12.4 had passed, it shows 18.
-        var state = new ThemesState
+        return new ThemesState
         {
             Owner = saved.Owner, Look = saved.Look, Theme = theme,
             LiveApply = saved.LiveApply, KeepLayout = saved.KeepLayout, SetupDone = SetupDone,
@@ -148,7 +148,6 @@ sealed partial class BackEnd : IBackEnd, IDisposable
                 })
                 .OrderBy(a => a.Name, StringComparer.OrdinalIgnoreCase).ToList(),
         };
-        return state;
     }
 
     /// <summary>

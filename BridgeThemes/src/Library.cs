@@ -49,8 +49,7 @@ internal static class Library
     {
       var id = Path.GetFileNameWithoutExtension(f);
       if (id == Draft) continue;
-      var t = ThemeStore.ReadTheme(folder, id);
-      if (t is not { } theme) continue;
+      if (ThemeStore.ReadTheme(folder, id) is not { } theme) continue;
       var resolved = ThemeResolver.Resolve(theme);
       string T(string k, string fallback) => resolved.Tokens.TryGetValue(k, out var v) ? v : fallback;
       var surface = Readability.Parse(T("skin.surface", ""))
@@ -114,7 +113,7 @@ internal static class Library
   {
     if (json.Length > 1 * 1024 * 1024) throw new Plain("That theme is too big to be a theme.");
     JsonObject theme;
-    try { theme = System.Text.Json.Nodes.JsonNode.Parse(json, null, new System.Text.Json.JsonDocumentOptions { MaxDepth = 12 }) as JsonObject ?? throw new Plain("That isn't a theme."); }
+    try { theme = JsonNode.Parse(json, null, new System.Text.Json.JsonDocumentOptions { MaxDepth = 12 }) as JsonObject ?? throw new Plain("That isn't a theme."); }
     catch (System.Text.Json.JsonException) { throw new Plain("That isn't a theme."); }
     // A missing meta, or one that isn't an object, is replaced with an empty object so id and name
     // can be set.
@@ -122,7 +121,7 @@ internal static class Library
     meta["id"] = id;
     // A name that is missing, not a string or blank becomes the id. A name longer than 60 chars is
     // cut to 60.
-    if (theme["meta"]?["name"] is not System.Text.Json.Nodes.JsonValue nv || !nv.TryGetValue<string>(out var nm) || string.IsNullOrWhiteSpace(nm)) meta["name"] = id;
+    if (theme["meta"]?["name"] is not JsonValue nv || !nv.TryGetValue<string>(out var nm) || string.IsNullOrWhiteSpace(nm)) meta["name"] = id;
     else if (nm.Length > 60) meta["name"] = nm[..60];
     theme["schemaVersion"] = 1;
     return theme;
@@ -203,7 +202,7 @@ internal static class Library
     JsonObject theme;
     if (from?.Length > 0 && ThemeStore.ReadTheme(folder, from) is { } source)
     {
-      theme = System.Text.Json.Nodes.JsonNode.Parse(source.GetRawText()) as JsonObject ?? new JsonObject();
+      theme = JsonNode.Parse(source.GetRawText()) as JsonObject ?? new JsonObject();
       name ??= (Str(source, "meta", "name") ?? from) + " copy";
     }
     else

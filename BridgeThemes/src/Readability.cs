@@ -70,7 +70,7 @@ internal static class Readability
             : new Rgba(0, 0, 0, 0);
         // Each wallpaper colour is forced opaque, then the glass dark layer, then the panel's
         // ground are laid over it. One surface per wallpaper colour.
-        var surfaces = behind.Select(b => { b = b with { A = 1 }; return ground.Over(under.Over(b with { A = 1 })); }).ToList();
+        var surfaces = behind.Select(b => ground.Over(under.Over(b with { A = 1 }))).ToList();
 
         var problems = new List<ThemeProblem>();
 

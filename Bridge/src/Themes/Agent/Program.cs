@@ -18,7 +18,7 @@ internal static partial class Program
     private static readonly Dictionary<string, (long Stamp, (string Hex, string Hex2)? Accents)> Seen =
         new(StringComparer.OrdinalIgnoreCase);
 
-    private static System.Threading.Timer _settle;
+    private static Timer _settle;
     [DllImport("kernel32.dll")]
     private static extern bool SetProcessWorkingSetSize(nint process, nint min, nint max);
 
@@ -174,14 +174,14 @@ internal static partial class Program
         var name = Path.GetFileName(path);
         // Temporary files are ignored so that writes staged through ".tmp" names do not trigger a
         // rebuild.
-        if (name.EndsWith(".tmp", System.StringComparison.OrdinalIgnoreCase))
+        if (name.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }
-        return name.Equals("state.json", System.StringComparison.OrdinalIgnoreCase)
+        return name.Equals("state.json", StringComparison.OrdinalIgnoreCase)
             || name.Equals("layout.json", StringComparison.OrdinalIgnoreCase)
             || name.Equals("wallpaper.json", StringComparison.OrdinalIgnoreCase)
-            || name.EndsWith(".bridgetheme", System.StringComparison.OrdinalIgnoreCase);
+            || name.EndsWith(".bridgetheme", StringComparison.OrdinalIgnoreCase);
     }
 
     private static void Soon()
@@ -238,14 +238,13 @@ internal static partial class Program
 
         if (source == "wallpaper")
         {
-            var home = ThemeStore.Json(ThemeStore.HomeWallpaper(_folder));
-            if (home is { } h)
+            if (ThemeStore.Json(ThemeStore.HomeWallpaper(_folder)) is { } home)
             {
                 // Stored accent and accent2 win over extracting from an image, but only when both
                 // are valid hex.
-                if (ThemeColours.IsHex(Field("accent", h)) && ThemeColours.IsHex(Field("accent2", h)))
-                    return (Field("accent", h)!, Field("accent2", h)!);
-                var picked = Field("path", h);
+                if (ThemeColours.IsHex(Field("accent", home)) && ThemeColours.IsHex(Field("accent2", home)))
+                    return (Field("accent", home)!, Field("accent2", home)!);
+                var picked = Field("path", home);
                 // Only fully qualified paths are read, so a relative path is never resolved
                 // against the working directory.
                 if (!string.IsNullOrEmpty(picked) && Path.IsPathFullyQualified(picked!) && From(picked!) is { } from)
@@ -318,7 +317,7 @@ internal static partial class Program
     {
         // Runs after every rebuild to give back image-decoding memory; -1, -1 asks the system to
         // trim the working set.
-        System.GC.Collect(2, System.GCCollectionMode.Aggressive, true, true);
+        GC.Collect(2, GCCollectionMode.Aggressive, true, true);
         try
         {
             using var process = Process.GetCurrentProcess();
@@ -340,7 +339,7 @@ internal static partial class Program
                 File.Delete(log);
             }
 
-            File.AppendAllText(log, $"{System.DateTime.UtcNow:yyyy-MM-dd HH:mm:ss}Z {line}\n");
+            File.AppendAllText(log, $"{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss}Z {line}\n");
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
