@@ -191,8 +191,8 @@ internal static class Library
     using (var package = System.IO.Compression.ZipFile.Open(temp, System.IO.Compression.ZipArchiveMode.Update))
     {
       package.GetEntry("preview.png")?.Delete();
-      using var out_ = package.CreateEntry("preview.png").Open();
-      out_.Write(png);
+      using var preview = package.CreateEntry("preview.png").Open();
+      preview.Write(png);
     }
     File.Move(temp, path, true);
   }

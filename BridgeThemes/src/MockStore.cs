@@ -70,7 +70,7 @@ internal sealed class MockStore : IThemeStore
         }
     }
 
-    // ----------------------------- Store.IThemeStore ------------------------
+    // ----------------------------- IThemeStore ------------------------
 
     static readonly string[] Gallery =
     {
@@ -136,11 +136,11 @@ internal sealed class MockStore : IThemeStore
         if (method == "GET" && parts is ["themes", var id])
         {
             // When a published theme has the same id as a preset, the preset is found first.
-            var at2 = all.FindIndex(c => c.id == id);
-            if (at2 >= 0)
+            var place = all.FindIndex(c => c.id == id);
+            if (place >= 0)
             {
-                var c = all[at2];
-                var card = Card(c.id, c.theme, c.mine, c.updated, at2);
+                var c = all[place];
+                var card = Card(c.id, c.theme, c.mine, c.updated, place);
                 card["theme"] = JsonNode.Parse(c.theme.GetRawText());
                 // Size counts characters of the raw JSON, not bytes.
                 card["size"] = c.theme.GetRawText().Length;
