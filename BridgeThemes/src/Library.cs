@@ -117,7 +117,7 @@ internal static class Library
     catch (System.Text.Json.JsonException) { throw new Plain("That isn't a theme."); }
     // A missing meta, or one that isn't an object, is replaced with an empty object so id and name
     // can be set.
-    if (theme["meta"] as JsonObject is not { } meta) theme["meta"] = meta = new JsonObject();
+    if (theme["meta"] is not JsonObject meta) theme["meta"] = meta = new JsonObject();
     meta["id"] = id;
     // A name that is missing, not a string or blank becomes the id. A name longer than 60 chars is
     // cut to 60.
